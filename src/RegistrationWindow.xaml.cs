@@ -35,7 +35,7 @@ namespace MSS65_Binary_Modification_Tool
             }
         }
         
-        public readonly string narp = "YOUR_REQUEST_ENCRYPTION_KEY";
+        public readonly string narp = "XTNDpdarsrJsuXAKtUgvQ5UgcGbNMtGnHBv8wVfemfYJN4Tp8P3nr9davHkfEmq5cjjtZFqwGyu6sqmpkGtKSaxNrkWHYvc6xZVByAqT9mmgRpPsfcEmQQaZrpbg4YgE7k6yJhd23tQ3VqSeBtKXXG4KqS2mFrnwyK3dB22EELk2PbBafdBJcn5QTHTF8wCP7y5EKUXcHv36BcB9Ljkc3FBMG4fuVGVx4TaUAmMTEYwqKd4eCYM7m7Lqgk9feYne";
         public RegistrationWindow()
         {
             InitializeComponent();
@@ -197,7 +197,7 @@ namespace MSS65_Binary_Modification_Tool
 
             CopySerialButton.IsEnabled = true;
 
-            string GlobalDMEVersion = Application.Current.Properties["GlobalDMEVersion"].ToString();
+            GlobalDMEVersion = Application.Current.Properties["GlobalDMEVersion"].ToString();
             string GlobalVIN = Application.Current.Properties["GlobalVIN"].ToString(); //Bring in from Binary VIN 
             if (LicenseTypeCombo.Text == "Single Vehicle Version")
             {
@@ -214,7 +214,7 @@ namespace MSS65_Binary_Modification_Tool
                 BuyButton.IsEnabled = true; //Enable both buttons.
                 LicenseType = "MultiVIN";
             }
-            license = MachineGUID + "/" + EmailAddressBox.Text + "/" + LicenseType + "/" + GlobalDMEVersion + "/" + GlobalVIN + "/" + RegFullNameBox.Text; //Build License String
+            license = MachineGUID + "/" + EmailAddressBox.Text + "/" + LicenseType + "/" + GlobalVIN + "/" + GlobalDMEVersion + "/" + RegFullNameBox.Text; //Build License String
 
             meh = HashingAlg.EncryptRijndael(license, narp); //Encrypt license string
 
