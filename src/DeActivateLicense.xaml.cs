@@ -118,8 +118,8 @@ namespace MSS65_Binary_Modification_Tool
 
             var selectedcombo = LicenseListCombo.Text;
 
-            // SelectedItem is null when nothing is chosen, and the cast then gives null and the
-            // next line throws.
+            // The first stored license is selected when the window opens, so SelectedItem is null
+            // only when no license is stored; the cast then gives null and the next line throws.
             MyComboClass asdf = (MyComboClass)LicenseListCombo.SelectedItem;
 
             string item1 = ((MyComboClass)asdf).MyDesc;
@@ -392,7 +392,6 @@ namespace MSS65_Binary_Modification_Tool
 
             List<MyComboClass> mydata = new List<MyComboClass>();
 
-            LicenseListCombo.SelectedIndex = 0;
             //**************************************************************************************//
             // Check for possible other licenses and requests and move them into the right registry //
             //**************************************************************************************//
@@ -496,6 +495,8 @@ namespace MSS65_Binary_Modification_Tool
                     i++;
 
                 }
+
+                LicenseListCombo.SelectedIndex = 0;
 
             }
 
