@@ -61,7 +61,7 @@ namespace MSS65_Binary_Modification_Tool
 
             // The live pair is copied under the current version's name; the live values themselves
             // stay in place.
-            RegistryKey softwaresubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
+            RegistryKey licensesubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
 
             RegistryKey requestsubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Requests");
 
@@ -69,9 +69,9 @@ namespace MSS65_Binary_Modification_Tool
             // in that case.
             requestsubkey.SetValue("GUID_" + VersionBox.Text, CheckforGUID);
 
-            softwaresubkey.SetValue("License_" + VersionBox.Text, CheckforLic);
+            licensesubkey.SetValue("License_" + VersionBox.Text, CheckforLic);
 
-            softwaresubkey.Close(); requestsubkey.Close();
+            licensesubkey.Close(); requestsubkey.Close();
 
             System.Windows.MessageBox.Show("Licenses backed up OK!");
 
@@ -116,21 +116,17 @@ namespace MSS65_Binary_Modification_Tool
 
         {
 
-            var selectedcombo = LicenseListCombo.Text;
-
             // The first stored license is selected when the window opens, so SelectedItem is null
             // only when no license is stored; the cast then gives null and the next line throws.
-            MyComboClass asdf = (MyComboClass)LicenseListCombo.SelectedItem;
+            MyComboClass selectedLicense = (MyComboClass)LicenseListCombo.SelectedItem;
 
-            string item1 = ((MyComboClass)asdf).MyDesc;
-
-            string item2 = ((MyComboClass)asdf).MyHex;
+            string selectedVersion = selectedLicense.MyDesc;
 
             // Set up the key to save values into the licenses and the requests spot in the registry
 
             Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\");
 
-            RegistryKey softwaresubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
+            RegistryKey licensesubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
 
             RegistryKey requestsubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Requests");
 
@@ -142,11 +138,11 @@ namespace MSS65_Binary_Modification_Tool
 
                 // Save license out to its proper spot first
 
-                softwaresubkey.SetValue("License_" + VersionBox.Text, CheckforLic);
+                licensesubkey.SetValue("License_" + VersionBox.Text, CheckforLic);
 
                 requestsubkey.SetValue("GUID_" + VersionBox.Text, CheckforGUID);
 
-                softwaresubkey.Close(); requestsubkey.Close();
+                licensesubkey.Close(); requestsubkey.Close();
 
                 RegistryKey deletesubkey = Registry.CurrentUser.OpenSubKey("Software\\DorteFen\\MSS65Tool\\", true);
 
@@ -163,7 +159,7 @@ namespace MSS65_Binary_Modification_Tool
 
             RegistryKey newsoftwaresubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\");
 
-            var emptydict = new List<Tuple<int, string, string>>();
+            var licenses = new List<Tuple<int, string, string>>();
 
             var requests = new List<Tuple<int, string, string>>();
 
@@ -192,7 +188,7 @@ namespace MSS65_Binary_Modification_Tool
 
                 {
 
-                    emptydict.Add(new Tuple<int, string, string>((int)i, kvp.Key.ToString(), kvp.Value.ToString()));
+                    licenses.Add(new Tuple<int, string, string>(i, kvp.Key.ToString(), kvp.Value.ToString()));
 
                     i++;
 
@@ -227,7 +223,7 @@ namespace MSS65_Binary_Modification_Tool
 
                 {
 
-                    requests.Add(new Tuple<int, string, string>((int)i, kvp.Key.ToString(), kvp.Value.ToString()));
+                    requests.Add(new Tuple<int, string, string>(i, kvp.Key.ToString(), kvp.Value.ToString()));
 
                     i++;
 
@@ -245,7 +241,7 @@ namespace MSS65_Binary_Modification_Tool
             {
 
                 // Matching is by version suffix, which is the description shown in the list.
-                if (item.Item2.Equals(item1))
+                if (item.Item2.Equals(selectedVersion))
 
                 {
 
@@ -259,11 +255,11 @@ namespace MSS65_Binary_Modification_Tool
 
             }
 
-            foreach (var item in emptydict)
+            foreach (var item in licenses)
 
             {
 
-                if (item.Item2.Equals(item1))
+                if (item.Item2.Equals(selectedVersion))
 
                 {
 
@@ -431,7 +427,7 @@ namespace MSS65_Binary_Modification_Tool
                     // Same move for "License_" entries, into the Licenses store.
                     if (temp.Contains("License_") == true)
                     {
-                        string tempguid = string.Empty;
+                        string templicense = string.Empty;
 
                         RegistryKey nukerequestkey = null;
                         if (Environment.Is64BitOperatingSystem)
@@ -443,9 +439,9 @@ namespace MSS65_Binary_Modification_Tool
                             nukerequestkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
                         }
                         nukerequestkey = nukerequestkey.OpenSubKey(@"Software\DorteFen\MSS65Tool\");
-                        tempguid = nukerequestkey.GetValue(temp).ToString();
-                        RegistryKey requestsubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
-                        requestsubkey.SetValue(temp, tempguid);
+                        templicense = nukerequestkey.GetValue(temp).ToString();
+                        RegistryKey licensesubkey = Registry.CurrentUser.CreateSubKey("Software\\DorteFen\\MSS65Tool\\Licenses");
+                        licensesubkey.SetValue(temp, templicense);
                         Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\DorteFen\MSS65Tool\", true).DeleteValue(temp);
                     }
 
@@ -481,7 +477,7 @@ namespace MSS65_Binary_Modification_Tool
 
                 foreach (KeyValuePair<string, object> kvp in Licensekeyvalueset)
                 {
-                    licensecollection.Add(new Tuple<int, string, string>((int)i, kvp.Key.ToString(), kvp.Value.ToString()));
+                    licensecollection.Add(new Tuple<int, string, string>(i, kvp.Key.ToString(), kvp.Value.ToString()));
                     // MyHex holds the item's position as text, for example "0" for the first
                     // entry, not the stored value.
                     mydata.Add(new MyComboClass(kvp.Key.ToString(), i.ToString()));
@@ -525,7 +521,7 @@ namespace MSS65_Binary_Modification_Tool
                 foreach (KeyValuePair<string, object> kvp in Licensekeyvalueset)
 
                 {
-                    requestcollection.Add(new Tuple<int, string, string>((int)i, kvp.Key.ToString(), kvp.Value.ToString()));
+                    requestcollection.Add(new Tuple<int, string, string>(i, kvp.Key.ToString(), kvp.Value.ToString()));
 
                     i++;
                 }
