@@ -19,7 +19,7 @@ namespace MSS65_Binary_Modification_Tool
     /// </summary>
     public partial class RegistrationWindow : Window
     {
-        public string GlobalDMEVersion, GlobalTransmission, MachineGUID, meh,  PayPalURL, ExistingActivation, GetRegKey, urlsafestring, LicenseType;
+        public string GlobalDMEVersion, GlobalTransmission, MachineGUID, EncryptedRequest,  PayPalURL, ExistingActivation, GetRegKey, urlsafestring, LicenseType;
 
         //E-Mail validation
         public bool IsValidEmail(string email)
@@ -40,9 +40,9 @@ namespace MSS65_Binary_Modification_Tool
         {
             InitializeComponent();
             this.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            string GetDemoUsageValue = String.Empty;
+            string ExistingRequest = String.Empty;
 
-            //Read if current PC has a demo counter remaining.
+            //Read if current PC already has a license request stored.
             RegistryKey sk1 = null;
             RegistryKey sk2 = null;
             if (Environment.Is64BitOperatingSystem)
@@ -58,7 +58,7 @@ namespace MSS65_Binary_Modification_Tool
             try
             {
                 sk1 = sk1.OpenSubKey(@"Software\\DorteFen\\MSS65Tool\\");
-                GetDemoUsageValue = sk1.GetValue("GUID").ToString();
+                ExistingRequest = sk1.GetValue("GUID").ToString();
             }
             catch (System.NullReferenceException)
             {
@@ -66,11 +66,11 @@ namespace MSS65_Binary_Modification_Tool
             }
             if (sk1 != null)
             {
-                MessageBoxResult meh = MessageBox.Show("Do you want to backup your existing license and proceed with a new license request? If so, please click 'Yes'." +
+                MessageBoxResult answer = MessageBox.Show("Do you want to backup your existing license and proceed with a new license request? If so, please click 'Yes'." +
                     Environment.NewLine + Environment.NewLine +
                     "If you just want to copy your existing license request key to the clipboard click 'No'." , "Existing license detected!", MessageBoxButton.YesNoCancel);
                 {
-                    switch (meh)
+                    switch (answer)
                     {
                         case MessageBoxResult.Cancel:
                             this.Close();
@@ -92,12 +92,12 @@ namespace MSS65_Binary_Modification_Tool
 
                                 //Open Details (old guid and license)
                                 sk2RootKey = sk2RootKey.OpenSubKey(@"Software\\DorteFen\\MSS65Tool\\");
-                                var values = HashingAlg.DecryptRijndael(GetDemoUsageValue, narp).Split('/');
+                                var values = HashingAlg.DecryptRijndael(ExistingRequest, narp).Split('/');
 
-                                //Read Demo Usage Value
+                                //Read the existing activation
 
                                 ExistingActivation = sk2RootKey.GetValue("License").ToString();
-                                sk2.SetValue("GUID_" + values[4], GetDemoUsageValue);
+                                sk2.SetValue("GUID_" + values[4], ExistingRequest);
                                 sk1.SetValue("License_" + values[4], ExistingActivation); //Add new Key
                                 
                                 //Remove Registry Details
@@ -116,13 +116,13 @@ namespace MSS65_Binary_Modification_Tool
                             try
                             {
                             MessageBox.Show("Your existing license request has been copied to your clipboard");
-                            Clipboard.SetText(GetDemoUsageValue);
+                            Clipboard.SetText(ExistingRequest);
                             this.Close();
                             }
                             catch
                             {
                             MessageBox.Show("Unable to access the clipboard, are you running as Administrator?");
-                            Clipboard.SetText(GetDemoUsageValue);
+                            Clipboard.SetText(ExistingRequest);
                             this.Close();
                             }
                             break;
@@ -216,15 +216,15 @@ namespace MSS65_Binary_Modification_Tool
             }
             license = MachineGUID + "/" + EmailAddressBox.Text + "/" + LicenseType + "/" + GlobalVIN + "/" + GlobalDMEVersion + "/" + RegFullNameBox.Text; //Build License String
 
-            meh = HashingAlg.EncryptRijndael(license, narp); //Encrypt license string
+            EncryptedRequest = HashingAlg.EncryptRijndael(license, narp); //Encrypt license string
 
             //Make the encrypted string safe for use in the PayPal URL
-            urlsafestring = meh.Replace('+', '-').Replace('/', '_');
+            urlsafestring = EncryptedRequest.Replace('+', '-').Replace('/', '_');
 
             RegistryKey srkGuid = Registry.CurrentUser.CreateSubKey(@"Software\DorteFen\MSS65Tool");
 
             //Write license string to machine's registry
-            srkGuid.SetValue("GUID", meh);
+            srkGuid.SetValue("GUID", EncryptedRequest);
             
             srkGuid.Close();
             GenerateButton.IsEnabled = false; //Disable button after Generation
@@ -235,7 +235,7 @@ namespace MSS65_Binary_Modification_Tool
         {
             try
             {
-                Clipboard.SetText(meh);
+                Clipboard.SetText(EncryptedRequest);
                 MessageBox.Show("Key copied to clipboard OK");
                 GenerateButton.IsEnabled = false; //Disable button after copy
             }
@@ -276,15 +276,15 @@ namespace MSS65_Binary_Modification_Tool
         }
         private void SaveRequest_Click(object sender, RoutedEventArgs e)
         {
-            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\LicenseRequest.txt", meh);
+            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\LicenseRequest.txt", EncryptedRequest);
             MessageBox.Show(@"A text file called 'LicenseRequest.txt' containing your license request string has been saved to your Desktop, please e-mail this to 'licensing@tooling.example' if requested");
 
         }
 
         private void EmailAddressBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            var askOnce = IsValidEmail(EmailAddressBox.Text); //avoid double pop up if blah @ blah doesnt exist link
-            if (!askOnce)
+            var emailIsValid = IsValidEmail(EmailAddressBox.Text); //avoid double pop up if blah @ blah doesnt exist link
+            if (!emailIsValid)
             {
                 MessageBox.Show("Please enter a valid e-mail address!");
                 LicenseTypeCombo.Text = "";
@@ -292,7 +292,7 @@ namespace MSS65_Binary_Modification_Tool
             //Check if user has already selected a package, don't have an variable for type because we flipflop
             if (LicenseTypeCombo.Text == "Single Vehicle Version")
             {
-                if (askOnce) //only execute once if copied correctly
+                if (emailIsValid) //only execute once if copied correctly
                 {
                     GenerateButton.IsEnabled = true;
                 }
@@ -300,7 +300,7 @@ namespace MSS65_Binary_Modification_Tool
             //Check if user has already selected a package, don't have an variable for type because we flipflop
             if (LicenseTypeCombo.Text == "Unlimited Vehicle Version")
             {
-                if (askOnce) //only execute once if copied correctly
+                if (emailIsValid) //only execute once if copied correctly
                 {
                     GenerateButton.IsEnabled = true;
                 }
